@@ -170,16 +170,21 @@ namespace GarleVio
                 MonitoringClass monitoringClass = managementGroup.GetMonitoringClass(Microsoft.EnterpriseManagement.Configuration.SystemMonitoringClass.PartialMonitoringObject);
                 ReadOnlyCollection<PartialMonitoringObject> partials = managementGroup.GetPartialMonitoringObjects(monitoringClass);
             
+                //whether an alert with the given ID has been found
+                bool alertFound = false;
+
                 //cycle through partial monitoring objects
                 foreach (PartialMonitoringObject partial in partials)
                 {
                     //retrieve the MonitoringAlerts for this partial monitoring object
                     MonitoringAlertCriteria alertCriteria = new MonitoringAlertCriteria("Id = '" + alertID.Replace("'", "''") + "'");
-                    ReadOnlyCollection<MonitoringAlert> alertCollection = partial.GetMonitoringAlerts(alertCriteria, TraversalDepth.Recursive);
+                    ReadOnlyCollection<MonitoringAlert> alertCollection = partial.GetMonitoringAlerts(alertCriteria, TraversalDepth.OneLevel);
 
                     //cycle through monitoring alerts
                     foreach (MonitoringAlert alert in alertCollection)
                     {
+                        alertFound = true;
+
                         //get the alert property
                         if (actionIsGetAlertProperty)
                         {
@@ -212,6 +217,11 @@ namespace GarleVio
                             Console.WriteLine(action + " executed successfully.");
                         }
                     }
+                }
+
+                if (!alertFound)
+                {
+                    throw new Exception("No alert was found with ID " + alertID);
                 }
                 
                 //log completion

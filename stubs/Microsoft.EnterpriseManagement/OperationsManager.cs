@@ -1,5 +1,6 @@
 // Stand-in for the SCOM 2007 SDK and its management server, with only the members that ralreDexIntegration calls.
-// The management group named serverName keeps its monitoring objects and their alerts in <serverName>.xml in the working folder.
+// The management group named serverName keeps its monitoring objects and their alerts in <serverName>.xml in the working folder;
+// an object nested in another is contained in it.
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -53,7 +54,7 @@ namespace Microsoft.EnterpriseManagement
 
         public ReadOnlyCollection<PartialMonitoringObject> GetPartialMonitoringObjects(MonitoringClass monitoringClass)
         {
-            return store.Root.Elements("MonitoringObject").Select(element => new PartialMonitoringObject(element, storeFile)).ToList().AsReadOnly();
+            return store.Root.Descendants("MonitoringObject").Select(element => new PartialMonitoringObject(element, storeFile)).ToList().AsReadOnly();
         }
     }
 }
@@ -62,6 +63,7 @@ namespace Microsoft.EnterpriseManagement.Common
 {
     public enum TraversalDepth
     {
+        OneLevel,
         Recursive
     }
 }
@@ -93,7 +95,8 @@ namespace Microsoft.EnterpriseManagement.Monitoring
 
         public ReadOnlyCollection<MonitoringAlert> GetMonitoringAlerts(MonitoringAlertCriteria criteria, TraversalDepth traversalDepth)
         {
-            return element.Elements("Alert").Select(alert => new MonitoringAlert(alert, storeFile)).Where(criteria.Matches).ToList().AsReadOnly();
+            //Recursive also takes the alerts of the objects contained in this one
+            return (traversalDepth == TraversalDepth.Recursive ? element.Descendants("Alert") : element.Elements("Alert")).Select(alert => new MonitoringAlert(alert, storeFile)).Where(criteria.Matches).ToList().AsReadOnly();
         }
     }
 

@@ -13,8 +13,9 @@ namespace GarleVio.Tests
     {
         const string AlertId = "3f2b8c1e-5d4a-4b7e-9a61-0c2d7e8f9a10";
         const string OtherId = "c41d7f39-6e2a-4c8b-b5d0-3e7f9a1b2c34";
-        const string Store = "<ManagementGroup><MonitoringObject Name='web01'><Alert Id='" + AlertId + "' Name='Web site unreachable' ResolutionState='0' /></MonitoringObject>"
-            + "<MonitoringObject Name='sql01'><Alert Id='" + OtherId + "' Name='Database backup failed' ResolutionState='0' TicketId='INC1' /></MonitoringObject></ManagementGroup>";
+        //web01 is contained in sql01
+        const string Store = "<ManagementGroup><MonitoringObject Name='sql01'><Alert Id='" + OtherId + "' Name='Database backup failed' ResolutionState='0' TicketId='INC1' />"
+            + "<MonitoringObject Name='web01'><Alert Id='" + AlertId + "' Name='Web site unreachable' ResolutionState='0' /></MonitoringObject></MonitoringObject></ManagementGroup>";
 
         readonly string folder = Directory.CreateTempSubdirectory("ralreDex").FullName;
 
@@ -56,7 +57,7 @@ namespace GarleVio.Tests
             var (exitCode, output, error) = RunOnAlert(AlertId, action, new[] { "per ticket 42" }.Concat(values).ToArray());
             Assert.True(exitCode == 0, error);
             Assert.Equal(action + " executed successfully.", output);
-            Assert.True(XNode.DeepEquals(XElement.Parse(Store).Descendants("Alert").Last(), Alert(OtherId)));
+            Assert.True(XNode.DeepEquals(XElement.Parse(Store).Descendants("Alert").First(), Alert(OtherId)));
             XElement alert = Alert(AlertId);
             Assert.Equal("per ticket 42", (string)alert.Element("History"));
             return alert;
@@ -66,6 +67,7 @@ namespace GarleVio.Tests
         public void GetAlertPropertyPrintsThatAlertsProperty()
         {
             Assert.Equal((0, "Database backup failed", ""), RunOnAlert(OtherId, "getAlertProperty", "Name"));
+            Assert.Equal((0, "Web site unreachable", ""), RunOnAlert(AlertId, "getAlertProperty", "Name"));
             Assert.Equal(Store, File.ReadAllText(StoreFile));
         }
 
@@ -147,9 +149,11 @@ namespace GarleVio.Tests
         }
 
         [Fact]
-        public void UnknownAlertIdPrintsAndSavesNothing()
+        public void UnknownAlertIdEndsInErrorAndSavesNothing()
         {
-            Assert.Equal((0, "", ""), RunOnAlert(Guid.NewGuid().ToString(), "updateTicketId", "per ticket 42", "INC42"));
+            var (exitCode, output, error) = RunOnAlert(Guid.NewGuid().ToString(), "updateTicketId", "per ticket 42", "INC42");
+            Assert.Equal((99, ""), (exitCode, output));
+            Assert.Contains("No alert was found", error);
             Assert.Equal(Store, File.ReadAllText(StoreFile));
         }
     }
