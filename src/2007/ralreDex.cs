@@ -150,9 +150,9 @@ namespace GarleVio
                     
                     //attempt to connect to the SCOM 2007 management server, 
                     //using the supplied domain, user name, and password
-                    ManagementGroupConnectionSettings ManagementGroupInfo = new  ManagementGroupConnectionSettings(serverName);
-                    ManagementGroupInfo.Domain = domain;
-                    ManagementGroupInfo.UserName = userName;
+                    ManagementGroupConnectionSettings managementGroupInfo = new  ManagementGroupConnectionSettings(serverName);
+                    managementGroupInfo.Domain = domain;
+                    managementGroupInfo.UserName = userName;
                     
                     SecureString passwordString = new SecureString();
                     char[] passwordChars = password.ToCharArray();
@@ -161,9 +161,9 @@ namespace GarleVio
                         passwordString.AppendChar(c);
                     }
                     
-                    ManagementGroupInfo.Password = passwordString;
+                    managementGroupInfo.Password = passwordString;
 
-                    managementGroup = new ManagementGroup(ManagementGroupInfo);
+                    managementGroup = new ManagementGroup(managementGroupInfo);
                 }
 
                 //retrieve partial monitoring objects
